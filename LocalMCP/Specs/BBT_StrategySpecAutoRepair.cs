@@ -34,6 +34,15 @@ public static class BBT_StrategySpecAutoRepair
                     }
 
                     break;
+                case "FIX_REMOVE_REDUNDANT_GATE_INDICATOR":
+                    if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(root.ToJsonString(), out var canonical, out var notes))
+                    {
+                        root = JsonNode.Parse(canonical)!;
+                        triggers = root["triggers"]!.AsArray();
+                        repairs.AddRange(notes);
+                    }
+
+                    break;
             }
         }
 
