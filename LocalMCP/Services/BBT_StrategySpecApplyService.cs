@@ -19,6 +19,71 @@ namespace BBT_McpServer.Services;
 public sealed partial class BBT_StrategySpecApplyService(
     BBT_DatabaseService db, BBT_StrategySpecPreflightValidator validator, BBT_StrategySpecParser specParser, ILogger<BBT_StrategySpecApplyService> logger)
 {
+    private delegate bool CanonicalizationRule(string json, out string canonical, out List<string> notes);
+
+    /// <summary>
+    /// Applies the JSON an LLM wrote: the canonicalizer's rules first (see CanonicalizationRules),
+    /// then the parser, then ApplyAsync. The result also carries the rules' notes.
+    /// </summary>
+    public async Task<string> ApplyJsonAsync(string specJson, string? userMessage = null)
+    {
+        var notes = new List<string>();
+        foreach (var rule in CanonicalizationRules(userMessage))
+        {
+            if (rule(specJson, out var canonical, out var ruleNotes))
+            {
+                specJson = canonical;
+                notes.AddRange(ruleNotes);
+            }
+        }
+
+        var result = specParser.TryParseV1(specJson, out var spec, out var code, out var message, out var details)
+            ? JsonNode.Parse(await ApplyAsync(spec))!
+            : JsonNode.Parse(Error(code, message, JsonSerializer.SerializeToNode(details), []))!;
+        result["canonicalization_notes"] = Strings(notes);
+        return result.ToJsonString();
+    }
+
+    /// <summary>
+    /// The rules in an order in which none undoes another: dates and legs first, then the
+    /// rewrites of triggers, then those that merge or drop indicators (which may move schedules),
+    /// the minute grid and the removal of unused indicators, and last the dates of every-minute
+    /// schedules. The policy rules check their flags themselves.
+    /// </summary>
+    private static IEnumerable<CanonicalizationRule> CanonicalizationRules(string? userMessage)
+    {
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeStrategyStartEndDatesToBacktestDates;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeStrategyFromToDatesToBacktestDates;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeRemoveZeroQuantityLegsAndPruneEmptyLegGroups;
+        if (!string.IsNullOrWhiteSpace(userMessage))
+        {
+            yield return (string json, out string canonical, out List<string> notes) =>
+                BBT_StrategySpecCanonicalizer.TryCanonicalizeStopLossTakeProfitFromUserMessage(json, userMessage, out canonical, out notes);
+            yield return (string json, out string canonical, out List<string> notes) =>
+                BBT_StrategySpecCanonicalizer.TryCanonicalizeLegGroupDteFromUserMessage(json, userMessage, out canonical, out notes);
+        }
+
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeConditionTriggers_DefaultFireTypeMust;
+        if (!string.IsNullOrWhiteSpace(userMessage) && ShouldPreferSingleIntradayIndicatorWithDebugOutputs(userMessage))
+        {
+            yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeIntradayBucketStat_ConsolidateWeekdayIndicatorsToDebugOutputs;
+        }
+
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeIntradayBucketStat_DebugOutputs_MainShouldNotBeSingleWeekday;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeIntradayBucketStat_RemoveRedundantClockHostDsl;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeIntradayBucketStat_RemoveRedundantTimeHost;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeSingleEntryIndicator_RemoveRedundantMinuteHost;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeScheduleOnlyPulse01_RemoveRedundantCondition;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizePulseIndicators_AddEmaDebugOutputs;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeAlwaysWhenIndicatorTrue_UseMinuteGrid;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeRemoveUntriggeredDataIndicators;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeEveryMinuteSchedule_FillDateRangeFromStrategy;
+    }
+
     public async Task<string> ApplyAsync(BBT_StrategySpecV1 spec)
     {
         var preflight = validator.Validate(spec);
