@@ -1,0 +1,67 @@
+using System.Text.Json;
+using BBT_McpServer.Services;
+using BBT_McpServer.Specs;
+using BBT_McpServer.Specs.Validation;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace LocalMCP.Tests;
+
+/// <summary>
+/// Apply results for specs that are refused before anything is written (no database needed), and,
+/// with BBT_TEST_DB_CONNECTION, a spec the auto-repair makes valid and an export of an unknown id.
+/// </summary>
+public sealed class BBT_StrategySpecApplyService_ErrorPaths_Tests
+{
+    private const string PulseWithoutTriggers = """
+        {"version":"1","enterprise_policy":{"disable_autorepair":DISABLE},
+         "strategy":{"key":"test_apply_repair","name":"BBT_Test_ApplyRepair","symbol":"SPX","backtest_start_date":"2022-01-03","backtest_end_date":"2022-01-07"},
+         "indicators":[{"key":"pulse","kind":"dsl","expect":{"series":"pulse_01"},
+           "dsl_json":{"dslSpec":{"outputType":"Int","expression":{"kind":"if","condition":{"kind":"const","value":true},"then":{"kind":"const","value":1},"else":{"kind":"const","value":0}}}}}],
+         "triggers":[]}
+        """;
+
+    private static BBT_DatabaseService Db(string connectionString) => new(connectionString, NullLogger<BBT_DatabaseService>.Instance);
+
+    private static BBT_StrategySpecApplyService ApplyService(BBT_DatabaseService db) =>
+        new(db, new BBT_StrategySpecPreflightValidator(), new BBT_StrategySpecParser(), NullLogger<BBT_StrategySpecApplyService>.Instance);
+
+    [Fact]
+    public async Task RefusedSpecs_GiveErrorJson_WithoutTouchingTheDatabase()
+    {
+        var service = ApplyService(Db("Host=127.0.0.1;Port=1;Database=unused"));
+
+        var parseError = JsonDocument.Parse(await service.ApplyJsonAsync("""{"version":"2","strategy":{"key":"s","name":"S","symbol":"SPX","start_date":"2022-01-03"}}""")).RootElement;
+        Assert.False(parseError.GetProperty("ok").GetBoolean());
+        Assert.Equal("UNSUPPORTED_SPEC_VERSION", parseError.GetProperty("error_code").GetString());
+        Assert.NotEmpty(parseError.GetProperty("canonicalization_notes").EnumerateArray());
+
+        Assert.True(new BBT_StrategySpecParser().TryParseV1(PulseWithoutTriggers.Replace("DISABLE", "true"), out var spec, out _, out _, out _));
+        var refused = JsonDocument.Parse(await service.ApplyAsync(spec)).RootElement;
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+        Assert.Equal("VALIDATION_ERROR", refused.GetProperty("error_code").GetString());
+        Assert.Contains("disable_autorepair", refused.GetProperty("repairs")[0].GetString());
+    }
+
+    [Fact]
+    public async Task AutoRepairedSpec_IsApplied_AndUnknownStrategyIsNotFound()
+    {
+        var connectionString = Environment.GetEnvironmentVariable("BBT_TEST_DB_CONNECTION");
+        if (string.IsNullOrWhiteSpace(connectionString))
+        {
+            return;
+        }
+
+        var db = Db(connectionString);
+        Assert.True(new BBT_StrategySpecParser().TryParseV1(PulseWithoutTriggers.Replace("DISABLE", "false"), out var spec, out _, out _, out _));
+        var applied = JsonDocument.Parse(await ApplyService(db).ApplyAsync(spec)).RootElement;
+        Assert.True(applied.GetProperty("ok").GetBoolean(), applied.GetRawText());
+        Assert.NotEmpty(applied.GetProperty("repairs").EnumerateArray());
+        Assert.True(applied.GetProperty("created").GetProperty("triggers").TryGetProperty("auto_pulse_condition_equals_1", out _));
+
+        var export = new BBT_StrategySpecExportService(db, NullLogger<BBT_StrategySpecExportService>.Instance);
+        var missing = JsonDocument.Parse(await export.ExportAsync(-1)).RootElement;
+        Assert.False(missing.GetProperty("ok").GetBoolean());
+        Assert.Equal("STRATEGY_NOT_FOUND", missing.GetProperty("error_code").GetString());
+    }
+}
