@@ -119,7 +119,7 @@ public sealed partial class BBT_StrategySpecApplyService(
                 ["repairs"] = Strings(repairs)
             }.ToJsonString();
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or FormatException)
         {
             await transaction.RollbackAsync();
             return Error("TRIGGER_INVALID", ex.Message, null, repairs);

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using BBT_McpServer.Specs.Validation;
 
@@ -46,7 +45,7 @@ public static class BBT_StrategySpecAutoRepair
             }
         }
 
-        nextSpecJson = root.ToJsonString(BBT_StrategySpecV1.JsonOptions);
+        nextSpecJson = root.ToJsonString();
         return repairs.Count > 0;
     }
 }
