@@ -1,12 +1,6 @@
 namespace BestBackTester;
 
-public sealed class BBT_DslCrossDownExpression(BBT_DslExpression left, BBT_DslExpression right) : BBT_DslExpression
+public sealed class BBT_DslCrossDownExpression(BBT_DslExpression left, BBT_DslExpression right) : BBT_DslCrossExpression(left, right)
 {
     public override string Kind => "cross_down";
-
-    public BBT_DslExpression Left { get; } = left;
-
-    public BBT_DslExpression Right { get; } = right;
-
-    public override IEnumerable<BBT_DslExpression> Children => [Left, Right];
 }

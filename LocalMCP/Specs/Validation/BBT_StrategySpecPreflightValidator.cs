@@ -214,7 +214,7 @@ public partial class BBT_StrategySpecPreflightValidator
     private static bool IsIndicatorSource(BBT_DslSourceExpression source) => string.Equals(source.DataSource, "INDICATOR", StringComparison.OrdinalIgnoreCase);
 
     private static bool IsStateful(BBT_DslExpression e) =>
-        e is BBT_DslEmaExpression or BBT_DslRollingExpression or BBT_DslCrossUpExpression or BBT_DslCrossDownExpression or BBT_DslIntradayBucketStatExpression;
+        e is BBT_DslEmaExpression or BBT_DslRollingExpression or BBT_DslCrossExpression or BBT_DslIntradayBucketStatExpression;
 
     private static bool IsSchedule(Trigger t) => ScheduleTypes.Contains(t.Type, StringComparer.OrdinalIgnoreCase);
 
