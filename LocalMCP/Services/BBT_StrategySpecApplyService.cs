@@ -115,7 +115,7 @@ public sealed partial class BBT_StrategySpecApplyService(
             {
                 ["ok"] = true,
                 ["created"] = created,
-                ["warnings"] = new JsonArray(preflight.Warnings.Select(w => (JsonNode?)w).ToArray()),
+                ["warnings"] = Strings(preflight.Warnings),
                 ["repairs"] = Strings(repairs)
             }.ToJsonString();
         }
