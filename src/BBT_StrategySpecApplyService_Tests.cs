@@ -64,6 +64,33 @@ public sealed class BBT_StrategySpecApplyService_Tests
     }
 
     [Fact]
+    public async Task ApplyJsonAsync_NamedExitScheduleBecomesEarlyExit_TriggerWithoutTypeIsRefused()
+    {
+        var connectionString = Environment.GetEnvironmentVariable("BBT_TEST_DB_CONNECTION");
+        if (string.IsNullOrWhiteSpace(connectionString))
+        {
+            return;
+        }
+
+        var service = ApplyService(Db(connectionString));
+        const string Spec = """
+            {"version":"1","enterprise_policy":{"canonicalize_every_minute_named_like_time_to_weekday":true,"canonicalize_exit_time_triggers_to_early_exit":true},
+             "strategy":{"key":"test_apply_exit","name":"BBT_Test_ApplyExit","symbol":"SPX","backtest_start_date":"2022-01-03","backtest_end_date":"2022-01-07"},
+             "leg_groups":[{"key":"g","name":"G"}],
+             "indicators":[{"key":"h","kind":"data","data_source":"SPX_MINUTE"}],
+             "triggers":[{"key":"entry","type":"weekday","indicator_key":"h","times_of_day":["10:30"],"fire_type":3},
+                         {"key":"t_exit","type":"schedule","schedule":"every_minute_in_backtest_range","name":"Exit 15:55","indicator_key":"h","min_time_between_ms":60000,"fire_type":1}]}
+            """;
+
+        var applied = JsonDocument.Parse(await service.ApplyJsonAsync(Spec)).RootElement;
+        Assert.True(applied.GetProperty("ok").GetBoolean(), applied.GetRawText());
+        Assert.Contains(applied.GetProperty("canonicalization_notes").EnumerateArray(), n => n.GetString()!.Contains("early_exit_time"));
+
+        var untyped = JsonDocument.Parse(await service.ApplyJsonAsync(Spec.Replace("\"type\":\"weekday\",", ""))).RootElement;
+        Assert.Equal("TRIGGER_INVALID", untyped.GetProperty("error_code").GetString());
+    }
+
+    [Fact]
     public async Task RefusedSpecs_GiveErrorJson_WithoutTouchingTheDatabase()
     {
         var service = ApplyService(Db("Host=127.0.0.1;Port=1;Database=unused"));

@@ -15,6 +15,7 @@ public sealed class BBT_StrategySpecParser_ErrorPaths_Tests
     [InlineData("""{"version":"2","strategy":{"key":"s","name":"S","symbol":"SPX"}}""", "UNSUPPORTED_SPEC_VERSION", "2")]
     [InlineData("""{"version":"1","strategy":{"key":"s","name":"S"}}""", "SPEC_STRATEGY_INVALID", "symbol")]
     [InlineData("{" + Strategy + """, "indicators":[{"key":"bad_dsl","kind":"dsl","dsl_json":{"outputType":"Bool","expression":{"kind":"sqrt"}}}]}""", "DSL_INVALID", "bad_dsl")]
+    [InlineData("{" + Strategy + """, "indicators":[{"key":"r","kind":"dsl","dsl_json":{"outputType":"Decimal","expression":{"kind":"rolling_mean","expr":{"kind":"source","data_source":"SPX_MINUTE"},"window":20}}}]}""", "DSL_INVALID", "window")]
     [InlineData("{" + Strategy + """, "indicators":[{"key":"graph","kind":"dsl","dsl_json":{"outputType":"Int","nodes":[{"id":"a","type":"time"}],"edges":[]}}]}""", "DSL_INVALID", "DSL_GRAPH_NOT_SUPPORTED")]
     [InlineData("{" + Strategy + """, "legs":[{"key":"l1","group_key":"g","criterion_name":"gamma_scalp"}]}""", "LEG_CRITERION_UNKNOWN", "gamma_scalp")]
     public void TryParseV1_ReturnsErrorCode_NeverThrows(string json, string code, string messagePart)
@@ -66,6 +67,20 @@ public sealed class BBT_StrategySpecParser_ErrorPaths_Tests
         Assert.Equal("VALIDATION_ERROR", result.ErrorCode);
         Assert.Contains(result.ValidationErrors, e => e.Contains("nope_group"));
         Assert.Contains(result.ValidationErrors, e => e.Contains("nope_gate"));
+    }
+
+    [Fact]
+    public void Validate_DataHostsOnDifferentWeekdays_AreNotRedundant()
+    {
+        var json = "{" + Strategy + """
+          ,
+          "indicators":[{"key":"a","kind":"data","data_source":"SPX_MINUTE"},{"key":"b","kind":"data","data_source":"SPX_MINUTE"}],
+          "triggers":[{"key":"ta","type":"weekday","indicator_key":"a","weekdays":["Mo"],"times_of_day":["10:00"],"fire_type":3},
+                      {"key":"tb","type":"weekday","indicator_key":"b","weekdays":["Fr"],"times_of_day":["10:00"],"fire_type":3}]}
+          """;
+        Assert.True(new BBT_StrategySpecParser().TryParseV1(json, out var spec, out _, out _, out _));
+
+        Assert.True(new BBT_StrategySpecPreflightValidator().Validate(spec).IsOk);
     }
 
     [Fact]

@@ -39,6 +39,13 @@ public sealed class BBT_UniversalTriggerJsonBuilder_ConditionAndInterval_Tests
     }
 
     [Fact]
+    public void Schedule_NameIsReadRegardlessOfCase()
+    {
+        Assert.Equal("BBT_DateTimeRangeTrigger", BBT_UniversalTriggerInspector.TryGetMainTriggerType(
+            Build("schedule", """{"schedule":"Every_Minute_In_Backtest_Range"}""")));
+    }
+
+    [Fact]
     public void Rejects_UnknownPort_MissingDates_UnknownType()
     {
         Assert.Contains("nope", Assert.Throws<ArgumentException>(() =>
@@ -46,6 +53,8 @@ public sealed class BBT_UniversalTriggerJsonBuilder_ConditionAndInterval_Tests
         Assert.Contains("from_date", Assert.Throws<ArgumentException>(() =>
             Build("weekday", """{"times_of_day":["10:05"]}""", null, null)).Message);
         Assert.Contains("sometimes", Assert.Throws<ArgumentException>(() => Build("sometimes", "{}")).Message);
+        Assert.Contains("only entry", Assert.Throws<ArgumentException>(() =>
+            Build("weekday", """{"times_of_day":["09:30-11:30","14:00-16:00"]}""")).Message);
         Assert.Null(BBT_UniversalTriggerInspector.TryGetMainTriggerType("not json"));
     }
 }

@@ -126,7 +126,7 @@ public sealed class BBT_DslSpec
             : throw new ArgumentException($"{owner} is missing '{name}'.");
 
     private static string? OptionalString(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     private static string RequiredString(JsonElement e, string name, string owner) =>
         OptionalString(e, name) is { Length: > 0 } s ? s : throw new ArgumentException($"{owner} is missing '{name}'.");

@@ -63,8 +63,8 @@ public sealed partial class BBT_StrategySpecApplyService(
                 BBT_StrategySpecCanonicalizer.TryCanonicalizeLegGroupDteFromUserMessage(json, userMessage, out canonical, out notes);
         }
 
-        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit;
         yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint;
+        yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit;
         yield return BBT_StrategySpecCanonicalizer.TryCanonicalizeConditionTriggers_DefaultFireTypeMust;
         if (!string.IsNullOrWhiteSpace(userMessage) && ShouldPreferSingleIntradayIndicatorWithDebugOutputs(userMessage))
         {
@@ -180,7 +180,7 @@ public sealed partial class BBT_StrategySpecApplyService(
         {
             var data = JsonSerializer.SerializeToElement(t, BBT_StrategySpecV1.JsonOptions);
             var triggerJson = BBT_UniversalTriggerJsonBuilder.BuildUniversalTriggerJson(
-                t.Type!.ToLowerInvariant(), data, indicatorIds, s.BacktestStartDate, s.BacktestEndDate);
+                (t.Type ?? "").ToLowerInvariant(), data, indicatorIds, s.BacktestStartDate, s.BacktestEndDate);
             triggerIds[t.Key!] = await InsertAsync(connection, "bbt_triggers", ("strategy_id", strategyId),
                 ("indicator_id", indicatorIds[t.IndicatorKey!]),
                 ("dependent_indicator_id", t.DependentIndicatorKey is { } dependent ? indicatorIds[dependent] : null),

@@ -49,7 +49,7 @@ public static class BBT_DslConfigNormalizer
     private static void ReplaceConstGraphWithExpression(JsonObject dslSpec)
     {
         // The one graph that is repaired is the persisted shape of a constant: a single const
-        // node named by rootNodeKey, with no edges and no root.
+        // node, with no edges and no root.
         if (dslSpec["nodes"] is JsonArray { Count: 1 } nodes && nodes[0] is JsonObject only
             && string.Equals((string?)only["type"], "const", StringComparison.OrdinalIgnoreCase)
             && !dslSpec.ContainsKey("edges") && !dslSpec.ContainsKey("root") && !dslSpec.ContainsKey("expression"))

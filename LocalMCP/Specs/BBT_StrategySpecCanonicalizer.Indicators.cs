@@ -60,7 +60,7 @@ public partial class BBT_StrategySpecCanonicalizer
             {
                 var e = Expression(gate);
                 var (left, right) = (Get(e, "left"), Get(e, "right"));
-                var pulse = !Is(Kind(e), "binary") || !(Is(Str(e, "op"), "eq") || Str(e, "op") == "==") ? null
+                var pulse = !Is(Kind(e), "binary") || !(Is(Str(e, "op"), "eq") || Is(Str(e, "op"), "equals") || Str(e, "op") == "==") ? null
                     : Indicator(root, IsConstOne(right) ? IndicatorSource(left) : IsConstOne(left) ? IndicatorSource(right) : null);
                 if (pulse is not null && pulse != gate && IsPulse(pulse) && !Indicators(root).Any(i => ReadIndicators(i).Contains(Key(gate))))
                 {
@@ -280,12 +280,24 @@ public partial class BBT_StrategySpecCanonicalizer
 
             schedules.ForEach(t => List(root, "triggers").Remove(t));
             var grid = new JsonObject { ["key"] = $"auto_{key}_minute_grid", ["type"] = "weekday", ["indicator_key"] = key };
+            foreach (var field in new[] { "from_date", "to_date", "weekday_bitmask", "weekdays" })
+            {
+                if (schedules.FirstOrDefault()?[field] is { } value)
+                {
+                    grid[field] = value.DeepClone();
+                }
+            }
+
             FillDates(root, grid);
-            grid["weekday_bitmask"] = MondayToFriday;
+            if (grid["weekday_bitmask"] is null && grid["weekdays"] is null)
+            {
+                grid["weekday_bitmask"] = MondayToFriday;
+            }
+
             grid["times_of_day"] = new JsonArray("09:30-16:00");
             grid["fire_type"] = 3;
             List(root, "triggers").Add(grid);
-            log.Add($"Host '{key}': Minutenraster Mo-Fr 09:30-16:00 ('{Key(grid)}') gesetzt{(schedules.Count == 0 ? "" : ", statt des Minuten-Zeitplans")}.");
+            log.Add($"Host '{key}': Minutenraster 09:30-16:00 ('{Key(grid)}') gesetzt{(schedules.Count == 0 ? "" : ", statt des Minuten-Zeitplans")}.");
         }
     }
 }

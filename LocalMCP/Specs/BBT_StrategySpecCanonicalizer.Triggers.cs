@@ -7,6 +7,9 @@ namespace BBT_McpServer.Specs;
 /// <summary>The rules on the strategy, the legs, the leg groups and the triggers.</summary>
 public partial class BBT_StrategySpecCanonicalizer
 {
+    /// <summary>The day names and abbreviations a trigger name may use (German and English).</summary>
+    private const string DayNames = "Mon|Tue|Wed|Thu|Fri|Sat|Sun|Mo|Tu|We|Th|Su|Di|Mi|Do|Fr|Sa|So";
+
     public static bool TryCanonicalizeStrategyStartEndDatesToBacktestDates(string json, out string canonical, out List<string> notes) =>
         Run(json, out canonical, out notes, (root, log) => MoveStrategyDates(root, log, "start_date", "end_date"));
 
@@ -62,7 +65,7 @@ public partial class BBT_StrategySpecCanonicalizer
     public static bool TryCanonicalizeLegGroupDteFromUserMessage(string json, string userMessage, out string canonical, out List<string> notes) =>
         Run(json, out canonical, out notes, (root, log) =>
         {
-            var m = Regex.Match(userMessage ?? "", @"(?<a>\d+)\s*(?:(?:-|–|bis)\s*(?<b>\d+)\s*)?DTE", RegexOptions.IgnoreCase);
+            var m = Regex.Match(userMessage ?? "", @"(?<a>\d+)\s*(?:(?:-|–|bis|und|to|and)\s*(?<b>\d+)\s*)?DTE", RegexOptions.IgnoreCase);
             if (!m.Success)
             {
                 return;
@@ -138,7 +141,11 @@ public partial class BBT_StrategySpecCanonicalizer
             var mask = WeekdayMask(name);
             t["type"] = "weekday";
             t.Remove("schedule");
-            t["weekday_bitmask"] = mask == 0 ? MondayToFriday : mask;
+            if (mask != 0 || (t["weekday_bitmask"] is null && t["weekdays"] is null))
+            {
+                t["weekday_bitmask"] = mask == 0 ? MondayToFriday : mask;
+            }
+
             t["times_of_day"] = new JsonArray(point);
             FillDates(root, t);
             log.Add($"Trigger '{Key(t)}': Minuten-Zeitplan mit Namen '{name}' in einen Weekday-Trigger um {point} umgeschrieben.");
@@ -149,7 +156,7 @@ public partial class BBT_StrategySpecCanonicalizer
     private static int WeekdayMask(string text)
     {
         var mask = 0;
-        foreach (Match m in Regex.Matches(text, @"\b(?<a>[A-Z][a-z]{1,2})\b(?:\s*(?:-|–|bis)\s*(?<b>[A-Z][a-z]{1,2})\b)?"))
+        foreach (Match m in Regex.Matches(text, $@"\b(?<a>{DayNames})\b(?:\s*(?:-|–|bis)\s*(?<b>{DayNames})\b)?"))
         {
             if (Day(m.Groups["a"].Value) is not int first)
             {
@@ -176,7 +183,7 @@ public partial class BBT_StrategySpecCanonicalizer
         foreach (var t in Triggers(root).Where(t => groups.Count > 0 && Is(Str(t, "type"), "weekday") && Num(t["fire_type"]) == 1))
         {
             var times = t["times_of_day"] as JsonArray;
-            var time = times is { Count: 1 } ? Text(times[0]) : null;
+            var time = times is { Count: 1 } ? Text(times[0])?.PadLeft(5, '0') : null;
             if (!IsPointTime(time) || !$"{Key(t)} {Str(t, "name")}".Contains("exit", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
@@ -190,11 +197,11 @@ public partial class BBT_StrategySpecCanonicalizer
 
     /// <summary>
     /// The first factor ("Faktor 1,5") or percentage ("100%", as 1.0) in the sentence after the
-    /// keyword, or null.
+    /// keyword and before the next stop loss or take profit, or null.
     /// </summary>
     private static decimal? FactorAfter(string message, string keyword)
     {
-        var m = Regex.Match(message, keyword + @"(?:[^.!?\n]|(?<=\d)\.(?=\d))*?(?:fa[kc]tor\s*(?<f>\d+(?:[.,]\d+)?)|(?<p>\d+(?:[.,]\d+)?)\s*%)", RegexOptions.IgnoreCase);
+        var m = Regex.Match(message, keyword + @"(?:(?!stop[\s-]*loss|take[\s-]*profit)(?:[^.!?\n]|(?<=\d)\.(?=\d)))*?(?:fa[kc]tor\s*(?<f>\d+(?:[.,]\d+)?)|(?<p>\d+(?:[.,]\d+)?)\s*%)", RegexOptions.IgnoreCase);
         if (!m.Success)
         {
             return null;

@@ -69,7 +69,7 @@ public static class BBT_UniversalTriggerJsonBuilder
     private static (string Type, JsonObject Inner) BuildSchedule(JsonElement data, string? defaultFromDate, string? defaultToDate)
     {
         var name = String(data, "schedule");
-        switch (name)
+        switch (name?.ToLowerInvariant())
         {
             case "every_minute_in_backtest_range":
                 var (from, to) = Dates(data, defaultFromDate, defaultToDate);
@@ -99,7 +99,7 @@ public static class BBT_UniversalTriggerJsonBuilder
 
         if (times[0].Contains('-'))
         {
-            var range = times[0].Split('-');
+            var range = times.Count == 1 ? times[0].Split('-') : throw new ArgumentException("times_of_day: a time range (\"09:30-16:00\") must be the only entry.");
             return DateTimeRange(data, defaultBitmask, from.ToDateTime(Time(range[0])), to.ToDateTime(Time(range[^1])));
         }
 

@@ -222,7 +222,7 @@ public partial class BBT_StrategySpecPreflightValidator
         (t.Key ?? "").Contains("exit", StringComparison.OrdinalIgnoreCase) || (t.Name ?? "").Contains("exit", StringComparison.OrdinalIgnoreCase);
 
     private static string ScheduleSignature(Trigger t) =>
-        string.Join('|', t.Type?.ToLowerInvariant(), t.Schedule, t.FromDate, t.ToDate, t.WeekdayBitmask, string.Join(',', t.TimesOfDay ?? []));
+        string.Join('|', t.Type?.ToLowerInvariant(), t.Schedule, t.FromDate, t.ToDate, t.WeekdayBitmask, t.Weekdays?.GetRawText(), string.Join(',', t.TimesOfDay ?? []));
 
     private static JsonArray Array(IEnumerable<string?> items) => new(items.Select(i => (JsonNode?)i).ToArray());
 
