@@ -289,7 +289,7 @@ public partial class BBT_StrategySpecCanonicalizer
             }
 
             FillDates(root, grid);
-            if (grid["weekday_bitmask"] is null && grid["weekdays"] is null)
+            if (!HasOwnDays(grid))
             {
                 grid["weekday_bitmask"] = MondayToFriday;
             }

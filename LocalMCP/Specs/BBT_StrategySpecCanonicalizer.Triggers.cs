@@ -7,6 +7,9 @@ namespace BBT_McpServer.Specs;
 /// <summary>The rules on the strategy, the legs, the leg groups and the triggers.</summary>
 public partial class BBT_StrategySpecCanonicalizer
 {
+    /// <summary>The leg group fields the user's message may set, each with the pattern of its keyword.</summary>
+    private static readonly (string Field, string Keyword)[] ExitKeywords = [("stop_loss_pct", @"stop[\s-]*loss"), ("take_profit_pct", @"take[\s-]*profit")];
+
     /// <summary>The day names and abbreviations a trigger name may use (German and English).</summary>
     private const string DayNames = "Mon|Tue|Wed|Thu|Fri|Sat|Sun|Mo|Tu|We|Th|Su|Di|Mi|Do|Fr|Sa|So";
 
@@ -47,7 +50,7 @@ public partial class BBT_StrategySpecCanonicalizer
     public static bool TryCanonicalizeStopLossTakeProfitFromUserMessage(string json, string userMessage, out string canonical, out List<string> notes) =>
         Run(json, out canonical, out notes, (root, log) =>
         {
-            foreach (var (field, keyword) in new[] { ("stop_loss_pct", @"stop[\s-]*loss"), ("take_profit_pct", @"take[\s-]*profit") })
+            foreach (var (field, keyword) in ExitKeywords)
             {
                 if (FactorAfter(userMessage ?? "", keyword) is not decimal factor)
                 {
@@ -141,7 +144,7 @@ public partial class BBT_StrategySpecCanonicalizer
             var mask = WeekdayMask(name);
             t["type"] = "weekday";
             t.Remove("schedule");
-            if (mask != 0 || (t["weekday_bitmask"] is null && t["weekdays"] is null))
+            if (mask != 0 || !HasOwnDays(t))
             {
                 t["weekday_bitmask"] = mask == 0 ? MondayToFriday : mask;
             }
@@ -201,7 +204,7 @@ public partial class BBT_StrategySpecCanonicalizer
     /// </summary>
     private static decimal? FactorAfter(string message, string keyword)
     {
-        var m = Regex.Match(message, keyword + @"(?:(?!stop[\s-]*loss|take[\s-]*profit)(?:[^.!?\n]|(?<=\d)\.(?=\d)))*?(?:fa[kc]tor\s*(?<f>\d+(?:[.,]\d+)?)|(?<p>\d+(?:[.,]\d+)?)\s*%)", RegexOptions.IgnoreCase);
+        var m = Regex.Match(message, keyword + $@"(?:(?!{string.Join('|', ExitKeywords.Select(k => k.Keyword))})(?:[^.!?\n]|(?<=\d)\.(?=\d)))*?(?:fa[kc]tor\s*(?<f>\d+(?:[.,]\d+)?)|(?<p>\d+(?:[.,]\d+)?)\s*%)", RegexOptions.IgnoreCase);
         if (!m.Success)
         {
             return null;

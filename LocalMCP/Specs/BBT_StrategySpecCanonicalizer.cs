@@ -104,6 +104,9 @@ public partial class BBT_StrategySpecCanonicalizer
 
     private static bool IsPointTime(string? time) => time is not null && Regex.IsMatch(time, @"^\d{1,2}:\d{2}$");
 
+    /// <summary>The trigger names its own days (weekday_bitmask or weekdays).</summary>
+    private static bool HasOwnDays(JsonObject trigger) => trigger["weekday_bitmask"] is not null || trigger["weekdays"] is not null;
+
     private static bool IsPulse(JsonObject indicator) => Is(Str(Get(indicator, "expect"), "series"), "pulse_01");
 
     /// <summary>Sets the missing from_date/to_date of a trigger to the strategy's backtest dates.</summary>
