@@ -9,7 +9,9 @@ user=${BBT_DB_USER:-bbt}
 password=${BBT_DB_PASSWORD:-bbt}
 
 pg_lsclusters -h | grep -q '^15 \+main ' || pg_createcluster 15 main
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+# Only a server that answers counts as up. A cluster that was just killed can still report itself
+# as running, or hold its lock for a moment, so the restart is tried again until it answers.
+for _ in $(seq 30); do pg_isready -q && break; pg_ctlcluster 15 main restart || sleep 1; done
 
 as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qtA "$@"; }
 [ "$(as_postgres -c "SELECT 1 FROM pg_roles WHERE rolname = '$user'")" = 1 ] \
