@@ -16,7 +16,7 @@ namespace BBT_McpServer.Specs;
 public partial class BBT_StrategySpecCanonicalizer
 {
     private const string EveryMinute = "every_minute_in_backtest_range";
-    private const int MondayToFriday = 62;
+    internal const int MondayToFriday = 62;
     private static readonly string[] ScheduleTypes = ["schedule", "weekday", "date_range"];
     private static readonly (string Trigger, string Strategy)[] DateFields = [("from_date", "backtest_start_date"), ("to_date", "backtest_end_date")];
 

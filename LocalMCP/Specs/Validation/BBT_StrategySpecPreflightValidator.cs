@@ -196,7 +196,7 @@ public partial class BBT_StrategySpecPreflightValidator
             {
                 ["key"] = $"auto_{key}_minute_grid", ["type"] = "weekday", ["indicator_key"] = key,
                 ["from_date"] = spec.Strategy.BacktestStartDate, ["to_date"] = spec.Strategy.BacktestEndDate,
-                ["weekday_bitmask"] = 62, ["times_of_day"] = new JsonArray("09:30-16:00"), ["fire_type"] = 3
+                ["weekday_bitmask"] = BBT_StrategySpecCanonicalizer.MondayToFriday, ["times_of_day"] = new JsonArray("09:30-16:00"), ["fire_type"] = 3
             });
         }
 
